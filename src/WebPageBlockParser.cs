@@ -160,6 +160,7 @@ namespace Microsoft.WebMatrix.Editor
                 return;
             }
 
+            parseState.ConvertParseResults();
             parseState.OnPostParse();
         }
 
