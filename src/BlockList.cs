@@ -405,6 +405,7 @@ namespace Microsoft.WebMatrix.Editor
                     // completely within range being cleared - remove
                     InternalRemoveAt(i);
                     i--;
+                    delChanges = true;
                 }
             }
 
