@@ -1,5 +1,3 @@
-using System;
-
 namespace Microsoft.WebMatrix.Editor
 {
     // the editor hands in a TextReaderEx over its text buffer; this one reads a string
