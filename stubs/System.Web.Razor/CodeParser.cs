@@ -39,9 +39,10 @@ namespace System.Web.Razor.Parser
                 while (end >= 0)
                 {
                     char c = Context.CharAt(end);
-                    if (c == '.' && ReadIdentifier(end + 1) > end + 1)
+                    int nameEnd = (c == '.') ? ReadIdentifier(end + 1) : end;
+                    if (nameEnd > end + 1)
                     {
-                        end = ReadIdentifier(end + 1);
+                        end = nameEnd;
                     }
                     else if (c == '(' || c == '[')
                     {
@@ -170,8 +171,9 @@ namespace System.Web.Razor.Parser
             {
                 return false;
             }
-            int close = Context.Source.IndexOf("End Code", Context.Position + 4, StringComparison.OrdinalIgnoreCase);
-            OutputBlock(Context.Position + 4, (close < 0) ? -1 : close + 8, 8);
+            int codeEnd = Context.Position + identifier.Length;
+            int close = Context.Source.IndexOf("End Code", codeEnd, StringComparison.OrdinalIgnoreCase);
+            OutputBlock(codeEnd, (close < 0) ? -1 : close + "End Code".Length, "End Code".Length);
             return true;
         }
     }
