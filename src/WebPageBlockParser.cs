@@ -175,12 +175,12 @@ namespace Microsoft.WebMatrix.Editor
             _backgroundParseState = parseState;
 
             Action<Span> actionParsedSpan = new Action<Span>(this.OnBackgroundParsedSpan);
-            Action<RazorError> actionParsergError = new Action<RazorError>(this.OnBackgroundParserError);
+            Action<RazorError> actionParserError = new Action<RazorError>(this.OnBackgroundParserError);
             Action<Task> actionParseComplete = new Action<Task>(this.OnBackgroundParseComplete);
 
             parseState.CancelTokenSource = new CancellationTokenSource();
             parseState.SyncContextMainThread = SynchronizationContext.Current;
-            parseState.BackgroundParsingTask = this.WebPagesInlineParser.CreateParseTask(text, actionParsedSpan, actionParsergError, null, parseState.CancelTokenSource.Token);
+            parseState.BackgroundParsingTask = this.WebPagesInlineParser.CreateParseTask(text, actionParsedSpan, actionParserError, null, parseState.CancelTokenSource.Token);
             parseState.BackgroundCompletionTask = parseState.BackgroundParsingTask.ContinueWith(actionParseComplete);
 
             parseState.OnPreParse();
