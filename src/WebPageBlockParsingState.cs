@@ -164,14 +164,14 @@ namespace Microsoft.WebMatrix.Editor
                 int startSpan = ps.Start.AbsoluteIndex;
                 int endSpan = startSpan + ps.Content.Length;
 
-                Block.Type md = Block.Type.Invalid;
+                Block.Type blockType = Block.Type.Invalid;
 
                 // is there a gap between markups spans ?
                 if (startSpan > endLastSpan)
                 {
-                    Block md2 = BlockResults.Add(Block.Type.Error, endLastSpan, startSpan);
-                    if (_parseErrors != null && md2 != null && _parseErrors.ContainsKey(endLastSpan))
-                        md2.ErrorText = _parseErrors[endLastSpan];
+                    Block errorBlock = BlockResults.Add(Block.Type.Error, endLastSpan, startSpan);
+                    if (_parseErrors != null && errorBlock != null && _parseErrors.ContainsKey(endLastSpan))
+                        errorBlock.ErrorText = _parseErrors[endLastSpan];
                 }
                 endLastSpan = endSpan;
 
@@ -184,10 +184,10 @@ namespace Microsoft.WebMatrix.Editor
                         {
                             case WebPageBlockParserFactory.CodeType.WebPagesInlineCS:
                             case WebPageBlockParserFactory.CodeType.WebPagesInlineVB:
-                                md = Block.Type.Transition;
+                                blockType = Block.Type.Transition;
                                 break;
                             default:
-                                md = Block.Type.HTML;
+                                blockType = Block.Type.HTML;
                                 break;
                         }
                         break;
@@ -195,25 +195,25 @@ namespace Microsoft.WebMatrix.Editor
                         switch (_codeType)
                         {
                             case WebPageBlockParserFactory.CodeType.WebPagesInlineCS:
-                                md = Block.Type.CSharp;
+                                blockType = Block.Type.CSharp;
                                 break;
                             case WebPageBlockParserFactory.CodeType.WebPagesInlineVB:
-                                md = Block.Type.VBNet;
+                                blockType = Block.Type.VBNet;
                                 break;
                         }
                         break;
                     case SpanKind.Comment:
-                        md = Block.Type.Comment;
+                        blockType = Block.Type.Comment;
                         break;
 
                     case SpanKind.Markup:
-                        md = Block.Type.HTML;
+                        blockType = Block.Type.HTML;
                         break;
                 }
 
-                if (md != Block.Type.Invalid)
+                if (blockType != Block.Type.Invalid)
                 {
-                    BlockResults.Add(md, startSpan, endSpan);
+                    BlockResults.Add(blockType, startSpan, endSpan);
                 }
             }
         }
